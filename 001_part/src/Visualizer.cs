@@ -6,7 +6,6 @@ using TMPro;
 using UnityEngine;
 using Leap.Unity;
 using UnityEngine.UI;
-using UnityEngine.XR;
 
 public class Visualizer : MonoBehaviour
 {
@@ -436,7 +435,7 @@ public class Visualizer : MonoBehaviour
                 leapServiceProvider.ChangeTrackingMode(LeapServiceProvider.TrackingOptimizationMode.HMD);
                 return;
             case TrackingModeControl.TrackingMode.Screentop:
-                leapServiceProvider.ChangeTrackingMode(LeapServiceProvider.TrackingOptimizationMode.Screentop);
+                leapServiceProvider.ChangeTrackingMode(LeapServiceProvider.TrackingOptimizationMode.ScreenTop);
                 return;
         }
     }
