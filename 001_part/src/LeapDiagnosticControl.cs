@@ -56,16 +56,16 @@ public class LeapDiagnosticControl : MonoBehaviour
 
         switch (command)
         {
-            case LeapDiagnosticAPI.CommandMethod.DeviceAllowImages:
-            case LeapDiagnosticAPI.CommandMethod.DevicepushDisableImages:
+            case LeapDiagnosticAPI.CommandMethod.GetAllowImages:
+            case LeapDiagnosticAPI.CommandMethod.SetAllowImages:
                 _leapAPI.GetAllowImages(val => UpdateToggleValue(val));
                 break;
-            case LeapDiagnosticAPI.CommandMethod.pushEulaGet:
-            case LeapDiagnosticAPI.CommandMethod.pushEulaSet:
+            case LeapDiagnosticAPI.CommandMethod.GetEulaStatus:
+            case LeapDiagnosticAPI.CommandMethod.SetEulaStatus:
                 _leapAPI.GetEulaStatus(val => UpdateToggleValue(val));
                 break;
-            case LeapDiagnosticAPI.CommandMethod.pushAnalyticsEnabled:
-            case LeapDiagnosticAPI.CommandMethod.pushAnalyticsDisabled:
+            case LeapDiagnosticAPI.CommandMethod.GetAnalyticsEnabled:
+            case LeapDiagnosticAPI.CommandMethod.SetAnalyticsEnabled:
                 _leapAPI.GetAnalyticsEnabled(val => UpdateToggleValue(val));
                 break;
             default:
@@ -87,16 +87,16 @@ public class LeapDiagnosticControl : MonoBehaviour
         _toggle.interactable = false;
         switch (command)
         {
-            case LeapDiagnosticAPI.CommandMethod.DeviceAllowImages:
-            case LeapDiagnosticAPI.CommandMethod.DevicepushDisableImages:
+            case LeapDiagnosticAPI.CommandMethod.GetAllowImages:
+            case LeapDiagnosticAPI.CommandMethod.SetAllowImages:
                 _leapAPI.SetAllowImages(value, val => UpdateToggleValue(val));
                 break;
-            case LeapDiagnosticAPI.CommandMethod.pushEulaGet:
-            case LeapDiagnosticAPI.CommandMethod.pushEulaSet:
+            case LeapDiagnosticAPI.CommandMethod.GetEulaStatus:
+            case LeapDiagnosticAPI.CommandMethod.SetEulaStatus:
                 _leapAPI.SetEulaStatus(value, val => UpdateToggleValue(val));
                 break;
-            case LeapDiagnosticAPI.CommandMethod.pushAnalyticsEnabled:
-            case LeapDiagnosticAPI.CommandMethod.pushAnalyticsDisabled:
+            case LeapDiagnosticAPI.CommandMethod.GetAnalyticsEnabled:
+            case LeapDiagnosticAPI.CommandMethod.SetAnalyticsEnabled:
                 _leapAPI.SetAnalyticsEnabled(value, val => UpdateToggleValue(val));
                 break;
             default:
@@ -128,12 +128,12 @@ public class LeapDiagnosticControl : MonoBehaviour
         }
         _valForToggleChanged = false;
 
-        if (command == LeapDiagnosticAPI.CommandMethod.DeviceAllowImages || command == LeapDiagnosticAPI.CommandMethod.DevicepushDisableImages)
+        if (command == LeapDiagnosticAPI.CommandMethod.GetAllowImages || command == LeapDiagnosticAPI.CommandMethod.SetAllowImages)
         {
             handRender?.SetActive(_valForToggle);
         }
 
-        if (command == LeapDiagnosticAPI.CommandMethod.pushEulaSet || command == LeapDiagnosticAPI.CommandMethod.pushEulaGet)
+        if (command == LeapDiagnosticAPI.CommandMethod.SetEulaStatus || command == LeapDiagnosticAPI.CommandMethod.GetEulaStatus)
         {
             // An accepted licence hides the licence panel; otherwise the panel fades in.
             if (_toggle.isOn)

@@ -45,27 +45,27 @@ public class TrackingSoftwareStatus : MonoBehaviour
 
     void OnTrackingServiceStatusChange(ServiceStatus.TrackingServiceStatus currentServiceStatus)
     {
-        // Idle is the fallback. NoDevices and NoApps set only the text and keep the idle colours,
+        // Idle is the fallback. IDLE_NODEVICES and IDLE_NOCLIENTS set only the text and keep the idle colours,
         // and any other status keeps the previous text with the idle colours.
         GradientColours gradientToSet = idleGradient;
         switch (currentServiceStatus)
         {
-            case ServiceStatus.TrackingServiceStatus.Stopped:
+            case ServiceStatus.TrackingServiceStatus.STOPPED:
                 textMesh.text = "Stopped";
                 gradientToSet = stoppedGradient;
                 break;
-            case ServiceStatus.TrackingServiceStatus.Paused:
+            case ServiceStatus.TrackingServiceStatus.PAUSED:
                 textMesh.text = "Paused";
                 gradientToSet = pausedGradient;
                 break;
-            case ServiceStatus.TrackingServiceStatus.Tracking:
+            case ServiceStatus.TrackingServiceStatus.TRACKING:
                 textMesh.text = "Active";
                 gradientToSet = trackingGradient;
                 break;
-            case ServiceStatus.TrackingServiceStatus.NoDevices:
+            case ServiceStatus.TrackingServiceStatus.IDLE_NODEVICES:
                 textMesh.text = "Idle [No Devices]";
                 break;
-            case ServiceStatus.TrackingServiceStatus.NoApps:
+            case ServiceStatus.TrackingServiceStatus.IDLE_NOCLIENTS:
                 textMesh.text = "Idle [No Apps]";
                 break;
         }

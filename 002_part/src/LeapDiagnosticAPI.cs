@@ -91,6 +91,8 @@ public class LeapDiagnosticAPI : MonoBehaviour
                     UNKNOWN,
 					CAMERA_NOT_CONNECTED,
 					HAVE_NOT_ATTEMPTED_TO_ACTIVATE,
+					PENDING,
+					ACTIVATING,
 					UNHANDLED_STATE
                 }
 

@@ -1,4 +1,4 @@
-using LeapDiagnosticAPI.CommandWithPayload.Payload;
+using static LeapDiagnosticAPI.CommandWithPayload.Payload;
 using System;
 using System.Collections.Generic;
 using System.Linq;

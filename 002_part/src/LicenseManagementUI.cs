@@ -1,6 +1,6 @@
 using Leap;
 using Leap.Unity;
-using LeapDiagnosticAPI.CommandWithPayload.Payload;
+using static LeapDiagnosticAPI.CommandWithPayload.Payload;
 using System;
 using System.Collections;
 using UnityEngine;

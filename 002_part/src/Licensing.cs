@@ -42,6 +42,7 @@ public class Licensing : MonoSingleton<Licensing>
     public class Config
     {
         public bool enabled = true;
+        public string pingAddress = "8.8.8.8";
 
         /// <summary>
         /// Reads LicensingConfig.json from StreamingAssets. When the file is absent, the defaults

@@ -1,6 +1,6 @@
 /*
- * Pings a fixed address every second. Connected is true when the reply completed within that
- * second.
+ * Pings the address set in Licensing.Config every second. Connected is true when the reply
+ * completed within that second.
  */
 using System.Collections;
 using System.Collections.Generic;
@@ -14,9 +14,10 @@ public class PingTest : MonoBehaviour
 
     private IEnumerator Start()
     {
+        string address = Licensing.Config.Load().pingAddress;
         while (true)
         {
-            Ping ping = new Ping("8.8.8.8");
+            Ping ping = new Ping(address);
             yield return new WaitForSeconds(1);
             _connected = ping.isDone;
         }

@@ -63,7 +63,7 @@ public class TrackingServiceConfig : MonoBehaviour
         {
             // The registry is read on every access. The property returns true when any value name
             // under the implicit API layers key contains "UltraleapHandTracking".
-            Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Khronos\\OpenXR\\1\\ApiLayers\\Implicit");
+            using Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Khronos\\OpenXR\\1\\ApiLayers\\Implicit");
             if (registryKey == null)
             {
                 return false;
