@@ -79,8 +79,7 @@ public class UltraleapOpenXRToggle : MonoBehaviour
 
     string GetOpenXRRegistryKey()
     {
-        RegistryKey key = null;
-        key = Registry.LocalMachine.OpenSubKey(registryPath);
+        using RegistryKey key = Registry.LocalMachine.OpenSubKey(registryPath);
 
         string chosenValueName = "";
         for (int i = 0; i < key.GetValueNames().Length; i++)
@@ -104,8 +103,7 @@ public class UltraleapOpenXRToggle : MonoBehaviour
 
     void ReSyncRegKey(bool doWithoutNotif = false)
     {
-        RegistryKey key = null;
-        key = Registry.LocalMachine.OpenSubKey(registryPath);
+        using RegistryKey key = Registry.LocalMachine.OpenSubKey(registryPath);
         _toggle.interactable = true;
         // A stored value of 0 counts as on, and any other value counts as off.
         bool is_on = ((int)key.GetValue(GetOpenXRRegistryKey()) == 0);
