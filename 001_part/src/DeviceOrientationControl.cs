@@ -94,7 +94,7 @@ public class DeviceOrientationControl : MonoBehaviour
             _dropdown.interactable = true;
             if (_dropdown.value != _valForDropdown)
             {
-                _dropdown.value = _valForDropdown;
+                _dropdown.SetValueWithoutNotify(_valForDropdown);
             }
             _valForDropdownChanged = false;
             _mut.ReleaseMutex();
