@@ -51,14 +51,22 @@ namespace UnityEngine
     {
         private volatile bool _done;
 
+        // An address that can't be pinged is never done, as in the engine.
         public Ping(string address)
         {
             var ping = new System.Net.NetworkInformation.Ping();
-            ping.SendPingAsync(address, 1000).ContinueWith(t =>
+            try
             {
-                _done = t.Status == TaskStatus.RanToCompletion && t.Result.Status == IPStatus.Success;
+                ping.SendPingAsync(address, 1000).ContinueWith(t =>
+                {
+                    _done = t.Status == TaskStatus.RanToCompletion && t.Result.Status == IPStatus.Success;
+                    ping.Dispose();
+                });
+            }
+            catch (ArgumentException)
+            {
                 ping.Dispose();
-            });
+            }
         }
 
         public bool isDone => _done;
