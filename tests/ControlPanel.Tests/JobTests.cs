@@ -52,7 +52,7 @@ public class JobTests
 	public void J04_TrackingModeChangeShowsLoadingThenTheConfirmedMode()
 	{
 		using var panel = new Panel(Panel.LMC2);
-		panel.Until(() => !panel.Shows("Panel/Mode", "[disabled]") && panel.Shows("Panel/Mode", "= Desktop"), "mode ready");
+		panel.UntilDeviceChosen();
 		panel.Do("choose Panel/Mode 2");
 		Assert.Contains("Loading tracking mode", panel.Line("Panel/Warnings/List/WarningRow(Clone)[3]/Text"));
 		panel.Until(() => !panel.Shows("Panel/Mode", "[disabled]") && panel.Shows("Panel/Mode", "= Screentop"), "screentop confirmed");
@@ -63,7 +63,8 @@ public class JobTests
 	public void J05_CameraOrientationIsSetOnTheServiceForTheActiveDevice()
 	{
 		using var panel = new Panel(Panel.LMC2);
-		panel.Until(() => panel.Shows("Panel/Status/Device", "Leap Motion Controller 2") && !panel.Shows("Panel/Mode", "[disabled]") && !panel.Shows("Panel/Orientation", "[disabled]"), "orientation ready");
+		panel.UntilDeviceChosen();
+		panel.Until(() => !panel.Shows("Panel/Orientation", "[disabled]"), "orientation ready");
 		panel.Do("choose Panel/Orientation 1");
 		panel.Until(() => !panel.Shows("Panel/Orientation", "[disabled]") && panel.Shows("Panel/Orientation", "= Inverted"), "inverted");
 		panel.Restart();
@@ -99,7 +100,7 @@ public class JobTests
 	public void J08_TiltCorrectionRowForLmc2HeadMountedSetsTheServiceAndTurnsTheHands()
 	{
 		using var panel = new Panel(Panel.LMC2);
-		panel.Until(() => !panel.Shows("Panel/Mode", "[disabled]"), "mode ready");
+		panel.UntilDeviceChosen();
 		Assert.Null(panel.Line("Panel/XR"));
 		panel.Do("choose Panel/Mode 1");
 		panel.Until(() => panel.Line("Panel/XR") != null, "XR row shown");
@@ -173,7 +174,7 @@ public class JobTests
 			using var panel = new Panel();
 			panel.UntilShows("Panel/OpenXR/Group/Switch", "[off]");
 			panel.Do("toggle Panel/OpenXR/Group/Switch");
-			panel.Until(() => { using var key = Registry.LocalMachine.OpenSubKey(layers); return (int)key.GetValue("UltraleapHandTracking.json") == 0; }, "layer value 0");
+			panel.Until(() => { using var key = Registry.LocalMachine.OpenSubKey(layers); return Equals(0, key.GetValue("UltraleapHandTracking.json")); }, "layer value 0");
 			panel.Until(() => panel.Shows("Panel/OpenXR/Group/Switch", "[on]") && !panel.Shows("Panel/OpenXR/Group/Switch", "[disabled]"), "toggle on again");
 		}
 		finally

@@ -58,6 +58,12 @@ public sealed class Panel : IDisposable
 		Assert.True(condition(), "never: " + what);
 	}
 
+	/// <summary>Waits until the panel has opened its active device and lets the tracking mode change.</summary>
+	public void UntilDeviceChosen()
+	{
+		Until(() => UnityEngine.Object.FindObjectOfType<Leap.Unity.LeapServiceProvider>().SpecificSerialNumber == "LP22001" && Line("Panel/Mode")?.Contains("[disabled]") == false, "device chosen");
+	}
+
 	public void UntilShows(string path, string text) => Until(() => Shows(path, text), path + " " + text);
 
 	public static T Find<T>(string name) where T : Component
