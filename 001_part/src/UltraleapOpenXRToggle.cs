@@ -103,10 +103,13 @@ public class UltraleapOpenXRToggle : MonoBehaviour
 
     void ReSyncRegKey(bool doWithoutNotif = false)
     {
+        // Looked up before the key is opened: under Mono, disposing GetOpenXRRegistryKey's handle
+        // drops the values of every other open handle to the same key.
+        string valueName = GetOpenXRRegistryKey();
         using RegistryKey key = Registry.LocalMachine.OpenSubKey(registryPath);
         _toggle.interactable = true;
         // A stored value of 0 counts as on, and any other value counts as off.
-        bool is_on = ((int)key.GetValue(GetOpenXRRegistryKey()) == 0);
+        bool is_on = ((int)key.GetValue(valueName) == 0);
         if (_toggle.isOn != is_on)
         {
             shouldDoWithoutNotify = true;

@@ -167,15 +167,15 @@ public class JobTests
 		const string layers = "SOFTWARE\\Khronos\\OpenXR\\1\\ApiLayers\\Implicit";
 		using (var key = Registry.LocalMachine.CreateSubKey(layers))
 		{
-			key.SetValue("UltraleapHandTracking.json", 1, RegistryValueKind.DWord);
+			key.SetValue("UltraleapHandTracking.json", 0, RegistryValueKind.DWord);
 		}
 		try
 		{
 			using var panel = new Panel();
-			panel.UntilShows("Panel/OpenXR/Group/Switch", "[off]");
+			panel.UntilShows("Panel/OpenXR/Group/Switch", "[on]");
 			panel.Do("toggle Panel/OpenXR/Group/Switch");
-			panel.Until(() => { using var key = Registry.LocalMachine.OpenSubKey(layers); return Equals(0, key.GetValue("UltraleapHandTracking.json")); }, "layer value 0");
-			panel.Until(() => panel.Shows("Panel/OpenXR/Group/Switch", "[on]") && !panel.Shows("Panel/OpenXR/Group/Switch", "[disabled]"), "toggle on again");
+			panel.Until(() => { using var key = Registry.LocalMachine.OpenSubKey(layers); return Equals(1, key.GetValue("UltraleapHandTracking.json")); }, "layer value 1");
+			panel.Until(() => panel.Shows("Panel/OpenXR/Group/Switch", "[off]") && !panel.Shows("Panel/OpenXR/Group/Switch", "[disabled]"), "toggle off again");
 		}
 		finally
 		{
