@@ -78,6 +78,8 @@ public class CameraFeedControl : MonoBehaviour
         {
             if (_renderers[i] != null)
             {
+                // The renderer's instance from the previous call is destroyed before it is replaced.
+                Destroy(_renderers[i].material);
                 _renderers[i].sharedMaterial = GetMaterial();
                 // Setting the float through material rather than sharedMaterial gives each
                 // renderer its own material instance, so the shared asset is not changed.

@@ -20,7 +20,7 @@ public class DisableLinuxOptions : MonoBehaviour
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = true;
 			info.RedirectStandardOutput = true;
-			var proc = new Process { StartInfo = info };
+			using var proc = new Process { StartInfo = info };
 			proc.Start();
 			proc.StandardInput.WriteLine("gsettings set org.gnome.shell disable-user-extensions false");
 			proc.StandardInput.WriteLine("gnome-extensions enable info@ultraleap.com");

@@ -50,9 +50,11 @@ public class HelpControl : MonoBehaviour
         _helpHeader.text = "Help - " + msg.title;
         _helpBodyText.text = msg.message;
 
+        // The previous message's link goes, so a click opens only this message's link.
+        _linkButton.onClick.RemoveAllListeners();
+        _linkButton.gameObject.SetActive(msg.link != "");
         if (msg.link != "")
         {
-            _linkButton.gameObject.SetActive(true);
             _linkButton.onClick.AddListener(() =>
             {
                 _controlPanelOpenURL.OpenURL(msg.link);

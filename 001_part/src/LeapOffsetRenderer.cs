@@ -107,6 +107,7 @@ public class LeapOffsetRenderer : PostProcessProvider
     {
 		_cameraRT?.DiscardContents();
 		_cameraRT?.Release();
+		if (_cameraRT != null) Destroy(_cameraRT);
 
 		_cameraRT = new RenderTexture(Screen.width, Screen.height, 24);
 		_camera.targetTexture = _cameraRT;

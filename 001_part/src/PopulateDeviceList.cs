@@ -50,8 +50,8 @@ public class PopulateDeviceList : MonoBehaviour
 
     private void Update()
     {
-        _mut.WaitOne();
         if (_visualizer.leapServiceProvider == null) { return; }
+        _mut.WaitOne();
 
         if (_deviceCount != _visualizer.leapServiceProvider.Devices.Count)
         {

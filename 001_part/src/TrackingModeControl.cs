@@ -70,6 +70,7 @@ public class TrackingModeControl : MonoBehaviour
     void OnDestroy()
     {
         visualizer.OnActiveDeviceChangeComplete -= OnActiveDeviceChangeComplete;
+        visualizer.OnDeviceReadyChange -= OnDeviceReadyChanged;
     }
 
     public void ChangeTrackingMode(int value)

@@ -68,9 +68,21 @@ public class UltraleapOpenXRToggle : MonoBehaviour
 
     IEnumerator SetRegValue(string to_set)
     {
-        System.Diagnostics.Process config = System.Diagnostics.Process.Start($"{Application.streamingAssetsPath}/Elevator.exe", to_set);
+        System.Diagnostics.Process config;
+        try
+        {
+            config = System.Diagnostics.Process.Start($"{Application.streamingAssetsPath}/Elevator.exe", to_set);
+        }
+        catch (System.ComponentModel.Win32Exception e)
+        {
+            // The elevation prompt was declined, so nothing was stored.
+            Debug.LogError($"Elevator not run - not setting value. {e.Message}");
+            ReSyncRegKey();
+            yield break;
+        }
         while (!config.HasExited)
             yield return new WaitForEndOfFrame();
+        config.Dispose();
 
         yield return new WaitForSeconds(0.1f);
 
@@ -91,7 +103,7 @@ public class UltraleapOpenXRToggle : MonoBehaviour
             }
         }
 
-        // If nothing matches, the empty name is returned to ReSyncRegKey.
+        // If nothing matches, the empty name is returned to ReSyncRegKey, which reads it as off.
         if (chosenValueName == "")
         {
             Debug.LogError("Failed to find OpenXR config key, even though the option is shown in UI!");
@@ -109,7 +121,7 @@ public class UltraleapOpenXRToggle : MonoBehaviour
         using RegistryKey key = Registry.LocalMachine.OpenSubKey(registryPath);
         _toggle.interactable = true;
         // A stored value of 0 counts as on, and any other value counts as off.
-        bool is_on = ((int)key.GetValue(valueName) == 0);
+        bool is_on = ((int)key.GetValue(valueName, 1) == 0);
         if (_toggle.isOn != is_on)
         {
             shouldDoWithoutNotify = true;

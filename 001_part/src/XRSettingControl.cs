@@ -82,6 +82,13 @@ public class XRSettingControl : MonoBehaviour
         Expand(false);
     }
 
+    private void OnDestroy()
+    {
+        _visualizer.OnDeviceReadyChange -= OnDeviceReadyChanged;
+        _visualizer.OnActiveDeviceChangeComplete -= OnDeviceChanged;
+        _trackingModeControl.OnTrackingModeComplete -= OnTrackingModeChanged;
+    }
+
     bool _usingLMC2 = false;
     bool _inHMDMode = false;
 

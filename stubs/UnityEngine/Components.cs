@@ -82,11 +82,14 @@ namespace UnityEngine
         public Material sharedMaterial;
         private Material _own;
 
-        // The first use (or the first after sharedMaterial changed) gives the renderer its own copy.
+        // The first use (or the first after sharedMaterial changed) gives the renderer its own copy;
+        // a renderer without a material has none.
         public Material material
         {
             get
             {
+                if (sharedMaterial is null)
+                    return null;
                 if (_own is null || !ReferenceEquals(sharedMaterial, _own))
                     sharedMaterial = _own = new Material(sharedMaterial);
                 return _own;

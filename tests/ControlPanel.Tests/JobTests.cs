@@ -111,6 +111,11 @@ public class JobTests
 		Assert.Equal(Quaternion.Euler(-90f, -180f, 0f), hand.localRotation);
 		panel.Do("toggle Panel/XR/Tilt/Slide");
 		panel.Until(() => hand.localRotation.Equals(Quaternion.Euler(-75f, -180f, 0f)), "hands turned by the tilt");
+		GameObject.DestroyImmediate(GameObject.FindObjectOfType<XRSettingControl>());
+		panel.Do("choose Panel/Mode 0");
+		panel.UntilShows("Panel/Mode", "= Desktop");
+		panel.Until(() => !panel.Shows("Panel/Mode", "[disabled]"), "desktop mode confirmed");
+		Assert.NotNull(panel.Line("Panel/XR"));
 		panel.Restart();
 		panel.Until(() => GameObject.FindObjectOfType<LegacyToggleControl>(true).UsingLegacyToggle, "tilt kept by the service");
 	}
@@ -156,6 +161,8 @@ public class JobTests
 		Assert.Contains("log folder", panel.Line("Panel/Help/Body"));
 		Assert.NotNull(panel.Line("Panel/Help/Link"));
 		panel.Until(() => !panel.Shows("Panel/Help", "[hidden]"), "help shown");
+		panel.Do("click Panel/HelpOrientation");
+		Assert.Null(panel.Line("Panel/Help/Link"));
 		panel.Do("click Panel/Help/Close");
 		panel.UntilShows("Panel/Help", "[hidden]");
 		Assert.Null(panel.Line("Panel/Help/Link"));
@@ -165,6 +172,7 @@ public class JobTests
 	public void J12_OpenXRToggleRunsTheElevatorAndRereadsTheRegistry()
 	{
 		const string layers = "SOFTWARE\\Khronos\\OpenXR\\1\\ApiLayers\\Implicit";
+		var elevator = Path.Combine(Application.streamingAssetsPath, "Elevator.exe");
 		using (var key = Registry.LocalMachine.CreateSubKey(layers))
 		{
 			key.SetValue("UltraleapHandTracking.json", 0, RegistryValueKind.DWord);
@@ -176,9 +184,19 @@ public class JobTests
 			panel.Do("toggle Panel/OpenXR/Group/Switch");
 			panel.Until(() => { using var key = Registry.LocalMachine.OpenSubKey(layers); return Equals(1, key.GetValue("UltraleapHandTracking.json")); }, "layer value 1");
 			panel.Until(() => panel.Shows("Panel/OpenXR/Group/Switch", "[off]") && !panel.Shows("Panel/OpenXR/Group/Switch", "[disabled]"), "toggle off again");
+			// An Elevator that can't be started, as when the elevation prompt is declined.
+			File.Move(elevator, elevator + ".bak");
+			File.WriteAllText(elevator, "");
+			panel.Do("toggle Panel/OpenXR/Group/Switch");
+			panel.Until(() => panel.Shows("Panel/OpenXR/Group/Switch", "[off]") && !panel.Shows("Panel/OpenXR/Group/Switch", "[disabled]"), "stored state shown after the refusal");
 		}
 		finally
 		{
+			if (File.Exists(elevator + ".bak"))
+			{
+				File.Delete(elevator);
+				File.Move(elevator + ".bak", elevator);
+			}
 			Registry.LocalMachine.DeleteSubKeyTree(layers, false);
 		}
 	}
