@@ -509,7 +509,8 @@ public class LeapDiagnosticAPI : MonoBehaviour
 		LeapDeviceInfo deviceInfo = new LeapDeviceInfo();
 		LeapDevice device = new LeapDevice();
 
-		int numDevices = 0;
+		int numDevices = -1;
+		int numInfos = 0;
 
 		GetDevices((List<LeapDevice> devices) => {
 			// Get number of devices
@@ -518,6 +519,7 @@ public class LeapDiagnosticAPI : MonoBehaviour
 			foreach (var itDevice in devices)
 			{
 				GetDeviceInfo(itDevice.DeviceID, (LeapDeviceInfo info) => {
+					numInfos++;
 					if (info.DeviceSerial == serial)
 					{
 						device = itDevice;
@@ -530,7 +532,8 @@ public class LeapDiagnosticAPI : MonoBehaviour
 			return;
 		});
 
-		while (!gotResult)
+		// Ends when the serial is found or every device has answered without it
+		while (!gotResult && numInfos != numDevices)
 		{
 			yield return new WaitForEndOfFrame();
 		}
@@ -607,6 +610,11 @@ public class LeapDiagnosticAPI : MonoBehaviour
 			_client = new WebSocket($"ws://{_config.ServerIP}:{_config.ServerPort}");
 			_client.OnMessage += OnMessage;
 			_client.Connect();
+			if (!_client.IsAlive)
+			{
+				yield return new WaitForEndOfFrame();
+				continue;
+			}
 			_connected = true;
 			OnApiConnectionChange?.Invoke(_connected);
 			Debug.Log("LeapDiagnosticAPI connected to " + _config.ServerIP);
@@ -894,14 +902,15 @@ public class LeapDiagnosticAPI : MonoBehaviour
 					return;
 			}
 
-			// Call all of the required commands in the queue
-			
-			for (int i = 0; i < tempCommandQueue.Count; i++)
-			{
-				tempCommandQueue[i](data);
-			}
-			// Clear the command queue
+			// Take the queued commands and clear the queue under the lock, then call them
+			_mut.WaitOne();
+			var commands = tempCommandQueue.ToArray();
 			tempCommandQueue.Clear();
+			_mut.ReleaseMutex();
+			for (int i = 0; i < commands.Length; i++)
+			{
+				commands[i](data);
+			}
 		}
 		catch (Exception ex)
 		{

@@ -70,6 +70,11 @@ public class ServiceStatus : MonoBehaviour
         CheckServiceStatus();
     }
 
+    void OnDestroy()
+    {
+        _checkTimer.Dispose();
+    }
+
     void CheckTrackingPaused(object sender, System.Timers.ElapsedEventArgs e)
     {
         _leapAPI.GetPause((bool val) =>
@@ -92,7 +97,7 @@ public class ServiceStatus : MonoBehaviour
                     return;
                 }
             }
-            _isTrackingDevices = false;
+            _isTrackingDevices = val.Count > 0;
             _isTrackingStreaming = false;
         });
     }

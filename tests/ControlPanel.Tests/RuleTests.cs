@@ -103,4 +103,29 @@ public class RuleTests
 		api.GetEulaStatus(value => accepted = value);
 		panel.Until(() => accepted == false, "the next reply handled");
 	}
+
+	[Fact]
+	public void DiagnosticApiRetriesASocketThatRefusedItUntilItAnswers()
+	{
+		var config = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\Ultraleap\\HandTracker\\hand_tracker_config.json";
+		File.WriteAllText(config, "{\"broadcast_server_port\": \"1025\"}");
+		var socketApi = new TrackingService.Service(1025);
+		try
+		{
+			using var panel = new Panel(Panel.LMC2);
+			panel.Until(() => Object.FindObjectOfType<Leap.Unity.LeapServiceProvider>().GetLeapController().IsServiceConnected, "service connected");
+			EngineHost.Frame();
+			var api = Object.FindObjectOfType<LeapDiagnosticAPI>();
+			Assert.False(api.Connected);
+			socketApi.Start();
+			bool? accepted = null;
+			api.GetEulaStatus(value => accepted = value);
+			panel.Until(() => accepted == false, "a reply once the socket answers");
+		}
+		finally
+		{
+			socketApi.Stop();
+			File.Delete(config);
+		}
+	}
 }
