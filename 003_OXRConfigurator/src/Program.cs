@@ -37,6 +37,7 @@ namespace OXR_Configurator
 
                 if (RegValName == "")
                 {
+                    RegKey.Close();
                     return;
                 }
 
@@ -70,8 +71,10 @@ namespace OXR_Configurator
 
                     serviceController.Close();
                 }
-                catch
+                catch (Exception e)
                 {
+                    Console.Error.WriteLine(e.Message);
+                    Environment.ExitCode = 1;
                 }
             }
         }
