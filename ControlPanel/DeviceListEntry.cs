@@ -55,7 +55,7 @@ public class DeviceListEntry : MonoBehaviour
     {
         _deviceType.text = _visualizer.GetDeviceTypeString(info.DeviceType);
         _deviceSerial.text = info.DeviceSerial;
-        _deviceFirmware.text = $"Firmware version {info.DeviceFirmware}, {device.Clients.ToString()} active client(s)";
+        _deviceFirmware.text = $"Firmware version {info.DeviceFirmware}, {device.Clients} active client(s)";
         _mut.WaitOne();
         _deviceInfo = info;
         _mainUIFader = mainFader;

@@ -27,7 +27,6 @@ public class DeviceOrientationControl : MonoBehaviour
         _dropdown.ClearOptions();
         _dropdown.AddOptions(
             ((LeapDiagnosticAPI.CameraOrientation[])System.Enum.GetValues(typeof(LeapDiagnosticAPI.CameraOrientation)))
-            .Cast<LeapDiagnosticAPI.CameraOrientation>()
             .Select(x => CultureInfo.CurrentCulture.TextInfo.ToTitleCase(x.ToString()))
             .ToList());
 

@@ -69,7 +69,7 @@ public class LeapDiagnosticControl : MonoBehaviour
                 _leapAPI.GetAnalyticsEnabled(val => UpdateToggleValue(val));
                 break;
             default:
-                Debug.LogError($"Unsupported LeapDiagnosticControl command selected: {command.ToString()}");
+                Debug.LogError($"Unsupported LeapDiagnosticControl command selected: {command}");
                 break;
         }
     }
@@ -100,7 +100,7 @@ public class LeapDiagnosticControl : MonoBehaviour
                 _leapAPI.SetAnalyticsEnabled(value, val => UpdateToggleValue(val));
                 break;
             default:
-                Debug.LogError($"Unsupported LeapDiagnosticControl command selected: {command.ToString()}");
+                Debug.LogError($"Unsupported LeapDiagnosticControl command selected: {command}");
                 break;
         }
     }

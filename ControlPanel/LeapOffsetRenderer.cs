@@ -119,6 +119,6 @@ public class LeapOffsetRenderer : PostProcessProvider
 
 	public override void ProcessFrame(ref Frame inputFrame)
 	{
-		Hands.Transform(inputFrame, base.gameObject.transform.localPosition, base.gameObject.transform.rotation);
+		Hands.Transform(inputFrame, transform.localPosition, transform.rotation);
 	}
 }

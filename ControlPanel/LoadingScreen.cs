@@ -66,7 +66,7 @@ public class LoadingScreen : MonoBehaviour
         {
             // Each frame moves the opacity by deltaTime over _transitionTime. For example, at 0.1
             // s and 60 fps each step is about 0.17, so a full fade takes about six frames.
-            _currentOpacity += _targetOpacity == 1 ? Time.deltaTime / (1.0f * _transitionTime) : -(Time.deltaTime / (1.0f * _transitionTime));
+            _currentOpacity += _targetOpacity == 1 ? Time.deltaTime / _transitionTime : -(Time.deltaTime / _transitionTime);
             // Clamping lands exactly on 0 or 1, which lets the loop's equality test end.
             _currentOpacity = Mathf.Clamp01(_currentOpacity);
             _canvasGroup.alpha = Mathf.Lerp(0, 1, _currentOpacity);

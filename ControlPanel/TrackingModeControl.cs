@@ -56,7 +56,7 @@ public class TrackingModeControl : MonoBehaviour
     private void UpdateAvailableDropdownOptions()
     {
         _dropdown.ClearOptions();
-        var optionsToShow = ((TrackingMode[])Enum.GetValues(typeof(TrackingMode))).Cast<TrackingMode>();
+        var optionsToShow = (TrackingMode[])Enum.GetValues(typeof(TrackingMode));
 
         _trackingModeDropdownValue.Clear();
         for (int i = 0; i < optionsToShow.Count(); i++)

@@ -62,6 +62,6 @@ public class VersionNumber : MonoBehaviour
 
     void GetControlPanelVersion()
     {
-        _text.text = Application.version.ToString();
+        _text.text = Application.version;
     }
 }
