@@ -204,9 +204,9 @@ public static class ControlPanelScene
         var activationUI = Add<LicenseActivationUI>(activation, "_descText", Text("Desc", activation), "_keyInput", key, "_buttonText", activate.GetComponentInChildren<TextMeshProUGUI>(true), "_button", activate,
             "_notificationUI", notificationUI, "_notificationContainer", Ui("Notifications", activation).GetComponent<RectTransform>(), "_forwardServiceNotifications", true);
         activate.onClick.AddListener(activationUI.ProManagementButtonPress);
-        foreach (Notification.T type in Enum.GetValues(typeof(Notification.T)))
+        foreach (Notification.NotificationType type in Enum.GetValues(typeof(Notification.NotificationType)))
         {
-            var icon = type.ToString().Contains("SUCCESS") ? Notification.I.SUCCESS : type.ToString().Contains("PROGRESS") ? Notification.I.INFO : Notification.I.ERROR;
+            var icon = type.ToString().Contains("SUCCESS") ? Notification.IconType.SUCCESS : type.ToString().Contains("PROGRESS") ? Notification.IconType.INFO : Notification.IconType.ERROR;
             List(activationUI, "_notifications", new object[] { "Type", type, "Icon", icon, "IsSingleInstance", true, "Message", Notifications[(int)type] });
         }
         var activated = Fader(Ui("Activated", licences.gameObject), 0f).gameObject;

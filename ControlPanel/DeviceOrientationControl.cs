@@ -46,9 +46,9 @@ public class DeviceOrientationControl : MonoBehaviour
     {
         _deviceWeAreSetting = deviceInfo.DeviceID;
 
-        // Get Orientation from API to populate the toggle states appropriately
+        // Get Orientation from API to populate the dropdown appropriately
         _leapAPI.GetCameraOrientation(_deviceWeAreSetting, (orientation) => {
-            UpdateToggleValue((int)orientation);
+            UpdateDropdownValue((int)orientation);
         });
     }
 
@@ -65,11 +65,11 @@ public class DeviceOrientationControl : MonoBehaviour
         _dropdown.interactable = false;
 
         _leapAPI.SetCameraOrientation(_deviceWeAreSetting, (LeapDiagnosticAPI.CameraOrientation)value, (orientation) => {
-            UpdateToggleValue((int)orientation);
+            UpdateDropdownValue((int)orientation);
         });
     }
 
-    private void UpdateToggleValue(int val)
+    private void UpdateDropdownValue(int val)
     {
         _mut.WaitOne();
         _valForDropdownChanged = true;

@@ -17,14 +17,14 @@ public class LicenseActivationUI : BaseLicenseManagementUI
     [Serializable]
     public class Notification
     {
-        public enum I
+        public enum IconType
         {
             SUCCESS,
             INFO,
             ERROR
         }
 
-        public enum T
+        public enum NotificationType
         {
             ADD_KEY_WRONG_RESPONSE,
             REMOVE_KEY_WRONG_RESPONSE,
@@ -44,8 +44,8 @@ public class LicenseActivationUI : BaseLicenseManagementUI
             EMPTY_STRING_ENTERED
         }
 
-        public T Type;
-        public I Icon;
+        public NotificationType Type;
+        public IconType Icon;
         public bool IsSingleInstance;
         [SerializeField, TextArea]
         public string Message;
@@ -137,7 +137,7 @@ public class LicenseActivationUI : BaseLicenseManagementUI
             return;
 
         _mut.WaitOne(100);
-        Notification newNotif = new Notification() { Icon = Notification.I.ERROR, Type = Notification.T.SERVICE_NOTIFICATION, Message = notification.Substring(id.Length) };
+        Notification newNotif = new Notification() { Icon = Notification.IconType.ERROR, Type = Notification.NotificationType.SERVICE_NOTIFICATION, Message = notification.Substring(id.Length) };
         _checkLicenses = false;
         _refreshUI = true;
         _mut.ReleaseMutex();
@@ -149,7 +149,7 @@ public class LicenseActivationUI : BaseLicenseManagementUI
     {
         if (_initialActivationState != null && license == null)
         {
-            QueueNotification(Notification.T.DEACTIVATION_SUCCESS);
+            QueueNotification(Notification.NotificationType.DEACTIVATION_SUCCESS);
 
             _mut.WaitOne();
             _checkLicenses = false;
@@ -171,23 +171,23 @@ public class LicenseActivationUI : BaseLicenseManagementUI
                     return;
                 case LicenseInfo.State.ACTIVE:
                     if (license.Value.IsGeminiPro)
-                        QueueNotification(Notification.T.ACTIVATION_SUCCESS);
+                        QueueNotification(Notification.NotificationType.ACTIVATION_SUCCESS);
                     else
                     {
-                        QueueNotification(Notification.T.ACTIVATION_FAILURE_NOT_GEMINI_PRO_LICENSE);
+                        QueueNotification(Notification.NotificationType.ACTIVATION_FAILURE_NOT_GEMINI_PRO_LICENSE);
                         Licensing.Instance.RefreshLicenseInfo(true);
                     }
 
                     break;
                 case LicenseInfo.State.EXPIRED:
-                    QueueNotification(Notification.T.ACTIVATION_FAILURE_LICENSE_EXPIRED);
+                    QueueNotification(Notification.NotificationType.ACTIVATION_FAILURE_LICENSE_EXPIRED);
                     break;
                 case LicenseInfo.State.CAMERA_NOT_CONNECTED:
                     if (_gatingFlags == GatingType.NONE)
-                        QueueNotification(Notification.T.ACTIVATION_FAILURE_WRONG_CAM);
+                        QueueNotification(Notification.NotificationType.ACTIVATION_FAILURE_WRONG_CAM);
                     break;
                 default:
-                    QueueNotification(Notification.T.ACTIVATION_FAILURE);
+                    QueueNotification(Notification.NotificationType.ACTIVATION_FAILURE);
                     break;
             }
 
@@ -205,7 +205,7 @@ public class LicenseActivationUI : BaseLicenseManagementUI
 
         if (licenseKey.Replace(" ", "") == "")
         {
-            QueueNotification(Notification.T.EMPTY_STRING_ENTERED);
+            QueueNotification(Notification.NotificationType.EMPTY_STRING_ENTERED);
             return;
         }
 
@@ -216,22 +216,22 @@ public class LicenseActivationUI : BaseLicenseManagementUI
 
         if (Licensing.Instance.License != null)
         {
-            QueueNotification(Notification.T.DEACTIVATION_IN_PROGRESS);
+            QueueNotification(Notification.NotificationType.DEACTIVATION_IN_PROGRESS);
 
             _diagAPI.RemoveLicenseKey(licenseKey, (count) =>
             {
                 if (count == 0)
-                    QueueNotification(Notification.T.REMOVE_KEY_WRONG_RESPONSE);
+                    QueueNotification(Notification.NotificationType.REMOVE_KEY_WRONG_RESPONSE);
             });
         }
         else
         {
-            QueueNotification(Notification.T.ACTIVATION_IN_PROGRESS);
+            QueueNotification(Notification.NotificationType.ACTIVATION_IN_PROGRESS);
 
             _diagAPI.AddLicenseKey(licenseKey, (string s) =>
             {
                 if (s != licenseKey)
-                    QueueNotification(Notification.T.ADD_KEY_WRONG_RESPONSE);
+                    QueueNotification(Notification.NotificationType.ADD_KEY_WRONG_RESPONSE);
             });
         }
     }
@@ -269,7 +269,7 @@ public class LicenseActivationUI : BaseLicenseManagementUI
         _button.interactable = enable;
     }
 
-    private void QueueNotification(Notification.T notificationType, float time = 5f)
+    private void QueueNotification(Notification.NotificationType notificationType, float time = 5f)
     {
         QueueNotification(_notifications.FirstOrDefault(o => o.Type == notificationType), time);
     }

@@ -26,9 +26,9 @@ public class LicenseNotificationUI : MonoBehaviour
     private float _timeSinceNotification = 0f;
     private float _timeToShowNotification = 5f;
     private LicenseActivationUI _activationUI = null;
-    private LicenseActivationUI.Notification.T _notificationType;
+    private LicenseActivationUI.Notification.NotificationType _notificationType;
 
-    public LicenseActivationUI.Notification.T NotificationType { get { return _notificationType; } }
+    public LicenseActivationUI.Notification.NotificationType NotificationType { get { return _notificationType; } }
     #endregion
 
 
@@ -43,9 +43,9 @@ public class LicenseNotificationUI : MonoBehaviour
 
         _notificationText.text = notification.Message;
 
-        _errorIcon.SetActive(notification.Icon == LicenseActivationUI.Notification.I.ERROR);
-        _infoIcon.SetActive(notification.Icon == LicenseActivationUI.Notification.I.INFO);
-        _successIcon.SetActive(notification.Icon == LicenseActivationUI.Notification.I.SUCCESS);
+        _errorIcon.SetActive(notification.Icon == LicenseActivationUI.Notification.IconType.ERROR);
+        _infoIcon.SetActive(notification.Icon == LicenseActivationUI.Notification.IconType.INFO);
+        _successIcon.SetActive(notification.Icon == LicenseActivationUI.Notification.IconType.SUCCESS);
 
         _faderForNotifications.FadeIn();
     }
