@@ -9,7 +9,7 @@ using Xunit;
 public class JobTests
 {
 	[Fact]
-	public void J01_StatusIsActiveWithAStreamingDeviceAndStoppedWithoutTheService()
+	public void StatusIsActiveWithAStreamingDeviceAndStoppedWithoutTheService()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.UntilShows("Panel/Status/State", "\"Active\"");
@@ -19,7 +19,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J02_ActiveDevicePanelShowsNameIconRatesAndVersions()
+	public void ActiveDevicePanelShowsNameIconRatesAndVersions()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.UntilShows("Panel/Status/Device", "\"Leap Motion Controller 2\"");
@@ -34,7 +34,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J03_DeviceListShowsEachDeviceAndChoosesTheActiveOne()
+	public void DeviceListShowsEachDeviceAndChoosesTheActiveOne()
 	{
 		using var panel = new Panel(Panel.LMC2, "LMC,LP10002,3");
 		panel.Until(() => panel.Line("Panel/DeviceButton") != null, "device button");
@@ -49,7 +49,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J04_TrackingModeChangeShowsLoadingThenTheConfirmedMode()
+	public void TrackingModeChangeShowsLoadingThenTheConfirmedMode()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.UntilDeviceChosen();
@@ -60,7 +60,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J05_CameraOrientationIsSetOnTheServiceForTheActiveDevice()
+	public void CameraOrientationIsSetOnTheServiceForTheActiveDevice()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.UntilDeviceChosen();
@@ -72,7 +72,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J06_ServiceSettingTogglesFollowAndSetTheService()
+	public void ServiceSettingTogglesFollowAndSetTheService()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.Until(() => panel.Shows("Panel/Images", "[on]") && !panel.Shows("Panel/Images", "[disabled]"), "images on");
@@ -86,7 +86,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J07_LicenceAgreementPromptHidesOnceAccepted()
+	public void LicenceAgreementPromptHidesOnceAccepted()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.Until(() => !panel.Shows("Panel/Eula", "[hidden]") && !panel.Shows("Panel/Eula/Accept", "[disabled]"), "prompt shown");
@@ -97,7 +97,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J08_TiltCorrectionRowForLmc2HeadMountedSetsTheServiceAndTurnsTheHands()
+	public void TiltCorrectionRowForLmc2HeadMountedSetsTheServiceAndTurnsTheHands()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.UntilDeviceChosen();
@@ -121,7 +121,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J09_CameraFeedChoicesApplyAndAreRestoredNextRun()
+	public void CameraFeedChoicesApplyAndAreRestoredNextRun()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.Until(() => panel.Line("Panel/Feed/FeedType") != null, "feed shown");
@@ -140,7 +140,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J10_WarningsForUnpluggedDeviceUsb2AndLowFrameRate()
+	public void WarningsForUnpluggedDeviceUsb2AndLowFrameRate()
 	{
 		using var panel = new Panel("Leap Motion Controller 2,LP22001,2");
 		panel.UntilShows("Panel/Warnings/List/WarningRow(Clone)[5]/Text", "USB 2");
@@ -152,7 +152,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J11_HelpPopUpShowsItsMessageWithItsLinkAndCloses()
+	public void HelpPopUpShowsItsMessageWithItsLinkAndCloses()
 	{
 		using var panel = new Panel();
 		Assert.Null(panel.Line("Panel/Help/Link"));
@@ -169,7 +169,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J12_OpenXRToggleRunsTheElevatorAndRereadsTheRegistry()
+	public void OpenXRToggleRunsTheElevatorAndRereadsTheRegistry()
 	{
 		const string layers = "SOFTWARE\\Khronos\\OpenXR\\1\\ApiLayers\\Implicit";
 		var elevator = Path.Combine(Application.streamingAssetsPath, "Elevator.exe");
@@ -202,7 +202,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J13_LicenceStatusShowsCoreWithItsManageButton()
+	public void LicenceStatusShowsCoreWithItsManageButton()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.UntilShows("Panel/Sidebar/Licence/Tag", "\"CORE\"");
@@ -211,7 +211,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J14_ActivatingAKeyIsRefusedAndRemovingItRestoresCore()
+	public void ActivatingAKeyIsRefusedAndRemovingItRestoresCore()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.UntilShows("Panel/Sidebar/Licence/Tag", "\"CORE\"");
@@ -228,7 +228,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J15_InfoButtonHidesAndShowsItsPanelAndTheDeviceButtonOpensTheList()
+	public void InfoButtonHidesAndShowsItsPanelAndTheDeviceButtonOpensTheList()
 	{
 		using var panel = new Panel(Panel.LMC2);
 		panel.Until(() => panel.Line("Panel/DeviceButton") != null, "device button");
@@ -243,7 +243,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J16_OnLinuxTheDesktopExtensionIsEnabled()
+	public void OnLinuxTheDesktopExtensionIsEnabled()
 	{
 		var gsettings = Fakes.Install("gsettings");
 		var extensions = Fakes.Install("gnome-extensions");
@@ -253,7 +253,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J17_CapsuleColoursFollowTheOtherHand()
+	public void CapsuleColoursFollowTheOtherHand()
 	{
 		using var panel = new Panel();
 		EngineHost.Frame();
